@@ -21,7 +21,14 @@ namespace mdfDecompressor
         {
             for (int i = 0; i < args.Length; i++)
             {
-                DecompressMDF(args[i]);
+                if (args[i] == "-c")
+                {
+                    CompressMDF(args[++i]);
+                }
+                else
+                {
+                    DecompressMDF(args[i]);
+                }
             }
         }
 

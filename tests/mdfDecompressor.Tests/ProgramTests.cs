@@ -74,6 +74,21 @@ namespace mdfDecompressor.Tests
         }
 
         [Fact]
+        public void CompressFlagPacksFileThatDecompressesBack()
+        {
+            var original = Encoding.ASCII.GetBytes(string.Join(",", Enumerable.Range(0, 60).Select(i => i * i)));
+            var path = Path.Combine(dir, "Packed.Bin");
+            File.WriteAllBytes(path, original);
+            Run("-c", path);
+            File.Delete(path);
+            var packed = File.ReadAllBytes(path + ".m");
+            Assert.Equal("mdf\0", Encoding.ASCII.GetString(packed, 0, 4));
+            Assert.Equal(original.Length, BitConverter.ToInt32(packed, 4));
+            Run(path + ".m");
+            Assert.Equal(original, File.ReadAllBytes(path));
+        }
+
+        [Fact]
         public void Level2DecodesRunAndSixteenBitDistanceMatch()
         {
             var literal = Enumerable.Range(100, 32).Select(i => (byte)i).ToArray();
