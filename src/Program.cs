@@ -285,7 +285,10 @@ namespace mdfDecompressor
             var output = new byte[output_size];
             fixed (byte* dataptr = &data[0])
             fixed (byte* outptr = &output[0])
-                DecompressMfl(dataptr, (uint)data.Length, outptr, output_size);
+                if (DecompressMfl(dataptr, (uint)data.Length, outptr, output_size) == 0)
+                {
+                    throw new System.IO.InvalidDataException("Damaged mfl data");
+                }
             return output;
         }
 
@@ -334,7 +337,7 @@ namespace mdfDecompressor
                 Unobfuscate(data2, data2.Length, gameInfo, System.IO.Path.GetFileName(s));
                 if (magic == "mdf")
                 {
-                    using (var stream2 = System.IO.File.OpenWrite(s.Substring(0, s.LastIndexOf(".m"))))
+                    using (var stream2 = System.IO.File.Create(s.Substring(0, s.LastIndexOf(".m"))))
                     using (var stream = new System.IO.MemoryStream(data2))
                     using (var decStream = new Ionic.Zlib.ZlibStream(stream, Ionic.Zlib.CompressionMode.Decompress))
                     {
@@ -350,7 +353,7 @@ namespace mdfDecompressor
                 {
                     data2 = DecompressMfl(data2, BitConverter.ToInt32(data, 4));
                     var filename = s.Substring(0, s.LastIndexOf(".m"));
-                    using (var file = System.IO.File.OpenWrite(filename))
+                    using (var file = System.IO.File.Create(filename))
                     {
                         file.Write(data2, 0, data2.Length);
                     }
@@ -371,7 +374,7 @@ namespace mdfDecompressor
             };
             var data = System.IO.File.ReadAllBytes(s);
             UInt32 orig_len = (UInt32)data.Length;
-            using (var file = System.IO.File.OpenWrite(s + ".m"))
+            using (var file = System.IO.File.Create(s + ".m"))
             using (var writer = new System.IO.BinaryWriter(file))
             using (var stream = new System.IO.MemoryStream())
             {

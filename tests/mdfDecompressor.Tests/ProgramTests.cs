@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using Xunit;
 
@@ -56,8 +57,9 @@ namespace mdfDecompressor.Tests
         [InlineData("Sample.TXT.mdf", "Sample.TXT")]
         [InlineData("level1.bin.mfl", "level1.bin")]
         [InlineData("level2.bin.mfl", "level2.bin")]
-        public void DecompressesFixture(string name, string output)
+        public void DecompressesFixtureOverLongerOldOutput(string name, string output)
         {
+            File.WriteAllBytes(Path.Combine(dir, output), new byte[4096]);
             Run(CopyFixture(name));
             AssertDecoded(output);
         }
@@ -80,8 +82,11 @@ namespace mdfDecompressor.Tests
             var path = Path.Combine(dir, "Packed.Bin");
             File.WriteAllBytes(path, original);
             Run("-c", path);
-            File.Delete(path);
             var packed = File.ReadAllBytes(path + ".m");
+            File.AppendAllText(path + ".m", "old tail");
+            Run("-c", path);
+            Assert.Equal(packed, File.ReadAllBytes(path + ".m"));
+            File.Delete(path);
             Assert.Equal("mdf\0", Encoding.ASCII.GetString(packed, 0, 4));
             Assert.Equal(original.Length, BitConverter.ToInt32(packed, 4));
             Run(path + ".m");
@@ -104,10 +109,11 @@ namespace mdfDecompressor.Tests
         [Theory]
         [InlineData("02616263" + "0964656667")] // level 1: a 10-byte literal with 4 bytes left
         [InlineData("22616263" + "0964656667")] // level 2: the same
-        public void CutShortStreamStopsAndTheRestIsWrittenAsZeros(string hex)
+        public void CutShortStreamFailsAndWritesNothing(string hex)
         {
-            var expected = Encoding.ASCII.GetBytes("abc").Concat(new byte[13]).ToArray();
-            Assert.Equal(expected, RunMfl(Convert.FromHexString(hex), 16));
+            var e = Assert.Throws<TargetInvocationException>(() => RunMfl(Convert.FromHexString(hex), 16));
+            Assert.IsType<InvalidDataException>(e.InnerException);
+            Assert.False(File.Exists(Path.Combine(dir, "gen.bin")));
         }
 
         [Fact]
