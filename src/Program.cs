@@ -85,24 +85,24 @@ namespace mdfDecompressor
                     byte* ip = input_buf + 1;
                     while (len >= 32)
                     {
-                        uint op = (len >> 5) - 1;
-                        if (op == 6)
+                        uint op_count_l = (len >> 5) - 1;
+                        if (op_count_l == 6)
                         {
                             if (ip >= input_end)
                             {
                                 return 0;
                             }
-                            op += *(ip++);
+                            op_count_l += *(ip++);
                         }
 
                         if (ip >= input_end)
                         {
                             return 0;
                         }
-                        uint count = *(ip++);
+                        uint op_ofs = *(ip++);
 
-                        byte* op_end = output_buf + op + 3;
-                        byte* copy_start = output_buf - ((len & 31) << 8) - count;
+                        byte* op_end = output_buf + op_count_l + 3;
+                        byte* copy_start = output_buf - ((len & 31) << 8) - op_ofs;
                         if (op_end > output_buf_end || output_start > copy_start - 1)
                         {
                             return 0;
@@ -122,22 +122,22 @@ namespace mdfDecompressor
                             *(output_buf++) = value;
                             *(output_buf++) = value;
                             *(output_buf++) = value;
-                            while (op > 0)
+                            while (op_count_l > 0)
                             {
-                                op--;
+                                op_count_l--;
                                 *(output_buf++) = value;
                             }
                         }
                         else
                         {
-                            byte* copy_start_1 = copy_start - 1;
-                            *(output_buf++) = *(copy_start_1++);
-                            *(output_buf++) = *(copy_start_1++);
-                            *(output_buf++) = *(copy_start_1++);
-                            while (op > 0)
+                            byte* copy_pnt = copy_start - 1;
+                            *(output_buf++) = *(copy_pnt++);
+                            *(output_buf++) = *(copy_pnt++);
+                            *(output_buf++) = *(copy_pnt++);
+                            while (op_count_l > 0)
                             {
-                                op--;
-                                *(output_buf++) = *(copy_start_1++);
+                                op_count_l--;
+                                *(output_buf++) = *(copy_pnt++);
                             }
                         }
                         if (!continue_decompress)
@@ -150,13 +150,12 @@ namespace mdfDecompressor
                     {
                         return 0;
                     }
-                    byte input_value = *ip;
                     input_buf = ip + 1;
-                    uint count_local = len;
-                    *(output_buf++) = input_value;
-                    while (count_local > 0)
+                    uint count = len;
+                    *(output_buf++) = *ip;
+                    while (count > 0)
                     {
-                        count_local--;
+                        count--;
                         *(output_buf++) = *(input_buf++);
                     }
                     if (input_buf >= input_end)
@@ -199,20 +198,20 @@ namespace mdfDecompressor
                             return 0;
                         }
                         uint op_ofs = *(ip++);
-                        byte* op = output_buf - ofs - op_ofs;
+                        byte* copy_start = output_buf - ofs - op_ofs;
                         if (op_ofs == 255 && ofs == 7936)
                         {
                             if (ip + 2 > input_end)
                             {
                                 return 0;
                             }
-                            uint block_data_1 = *(ip++);
-                            uint block_data_2 = *(ip++);
-                            op = output_buf - (block_data_2 + (block_data_1 << 8)) - 8191;
+                            uint far_ofs_high = *(ip++);
+                            uint far_ofs_low = *(ip++);
+                            copy_start = output_buf - (far_ofs_low + (far_ofs_high << 8)) - 8191;
                         }
 
                         byte* op_end = output_buf + op_count_l + 3;
-                        if (op_end > output_buf_end || output_start > op - 1)
+                        if (op_end > output_buf_end || output_start > copy_start - 1)
                         {
                             return 0;
                         }
@@ -225,10 +224,9 @@ namespace mdfDecompressor
                         {
                             len = *(ip++);
                         }
-                        if (op == output_buf)
+                        if (copy_start == output_buf)
                         {
-                            // value = op[-1]
-                            byte value = *(op - 1);
+                            byte value = *(copy_start - 1);
                             *(output_buf++) = value;
                             *(output_buf++) = value;
                             *(output_buf++) = value;
@@ -240,14 +238,14 @@ namespace mdfDecompressor
                         }
                         else
                         {
-                            byte* op_pnt = op - 1;
-                            *(output_buf++) = *(op_pnt++);
-                            *(output_buf++) = *(op_pnt++);
-                            *(output_buf++) = *(op_pnt++);
+                            byte* copy_pnt = copy_start - 1;
+                            *(output_buf++) = *(copy_pnt++);
+                            *(output_buf++) = *(copy_pnt++);
+                            *(output_buf++) = *(copy_pnt++);
                             while (op_count_l > 0)
                             {
                                 op_count_l--;
-                                *(output_buf++) = *(op_pnt++);
+                                *(output_buf++) = *(copy_pnt++);
                             }
                         }
                         if (!continue_decompress)
@@ -260,10 +258,9 @@ namespace mdfDecompressor
                     {
                         return 0;
                     }
-                    byte block_data = *ip;
                     input_buf = ip + 1;
                     uint count = len;
-                    *(output_buf++) = block_data;
+                    *(output_buf++) = *ip;
                     while (count > 0)
                     {
                         count--;
